@@ -131,38 +131,39 @@ namespace BridaLio
             Boolean boolIsInstalled = false;
             try
             {
-                PowerShell ps = PowerShell.Create();
-
-                Runspace runspace = RunspaceFactory.CreateRunspace();
-                runspace.Open();
-
-                ps.Runspace = runspace;
-                ps.AddScript("Get-PackageProvider -name Nuget -ListAvailable");
-                Collection<PSObject> PSOutput = ps.Invoke();
-
-                foreach (PSObject outputItem in PSOutput)
+                using (PowerShell ps = PowerShell.Create())
+                using (Runspace runspace = RunspaceFactory.CreateRunspace())
                 {
-                    outputItem.ToString();
+                    runspace.Open();
 
-                    foreach (PSPropertyInfo prop in outputItem.Properties)
+                    ps.Runspace = runspace;
+                    ps.AddScript("Get-PackageProvider -name Nuget -ListAvailable");
+                    Collection<PSObject> PSOutput = ps.Invoke();
+
+                    foreach (PSObject outputItem in PSOutput)
                     {
-                        string strName = prop.Name;
-                        object objValue = prop.Value;
-                        if (strName == "Version") {
-                            string strVersion = objValue.ToString();
-                            
-                            if (strVersion.Contains("2.8.5.201"))
-                            {
-                                boolIsInstalled = true;
-                                break;
-                            }
+                        outputItem.ToString();
 
+                        foreach (PSPropertyInfo prop in outputItem.Properties)
+                        {
+                            string strName = prop.Name;
+                            object objValue = prop.Value;
+                            if (strName == "Version") {
+                                string strVersion = objValue.ToString();
+                            
+                                if (strVersion.Contains("2.8.5.201"))
+                                {
+                                    boolIsInstalled = true;
+                                    break;
+                                }
+
+                            }
                         }
-                    }
 
                    
+                    }
+                    runspace.Close();
                 }
-                runspace.Close();
             }
             catch (Exception ex) { }
             return boolIsInstalled;
@@ -175,29 +176,30 @@ namespace BridaLio
             Boolean bResult = false;
             try
             {
-                PowerShell ps = PowerShell.Create();
-
-                Runspace runspace = RunspaceFactory.CreateRunspace();
-                runspace.Open();
-
-                ps.Runspace = runspace;
-                ps.AddScript(strCmd);
-                ps.Invoke();
-                if (ps.Streams.Error.Count > 0)
+                using (PowerShell ps = PowerShell.Create())
+                using (Runspace runspace = RunspaceFactory.CreateRunspace())
                 {
-                    for (int j = ps.Streams.Error.Count, loop = 0; loop < j; loop++)
+                    runspace.Open();
+
+                    ps.Runspace = runspace;
+                    ps.AddScript(strCmd);
+                    ps.Invoke();
+                    if (ps.Streams.Error.Count > 0)
                     {
-                        strError = strError + ps.Streams.Error[loop].ToString();
-                        strError = strError + "\r\n";
-                    }
+                        for (int j = ps.Streams.Error.Count, loop = 0; loop < j; loop++)
+                        {
+                            strError = strError + ps.Streams.Error[loop].ToString();
+                            strError = strError + "\r\n";
+                        }
 
-                    bResult = false;
+                        bResult = false;
+                    }
+                    else
+                    {
+                        bResult = true;
+                    }
+                    runspace.Close();
                 }
-                else
-                {
-                    bResult = true;
-                }
-                runspace.Close();
             }
             catch (Exception ex) { }
             return bResult;
@@ -221,7 +223,7 @@ namespace BridaLio
         private static void GetAllGroupsEXO(string strUserName, string myPassword)
         {
 
-            System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Ssl3 | System.Net.SecurityProtocolType.Tls | System.Net.SecurityProtocolType.Tls11 | System.Net.SecurityProtocolType.Tls12;
+            System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls | System.Net.SecurityProtocolType.Tls11 | System.Net.SecurityProtocolType.Tls12;
             System.Net.ServicePointManager.ServerCertificateValidationCallback = ValidateServerCertificate;
 
 
@@ -286,7 +288,7 @@ namespace BridaLio
                     catch (Exception ex)
                     {
                         rs.Close();
-                        return;
+                        throw new System.Exception(ex.Message);
                     }
                     shell.Commands.Clear();
 
@@ -346,31 +348,32 @@ namespace BridaLio
             Boolean bResult = false;
             try
             {
-                PowerShell ps = PowerShell.Create();
-
-                Runspace runspace = RunspaceFactory.CreateRunspace();
-                runspace.Open();
-
-                ps.Runspace = runspace;
-                ps.AddScript(strCmd);
-                Collection<PSObject> PSOutput = ps.Invoke();
-                if (ps.Streams.Error.Count > 0)
-                {                    
-                    bResult = false;
-                }
-                else
+                using (PowerShell ps = PowerShell.Create())
+                using (Runspace runspace = RunspaceFactory.CreateRunspace())
                 {
-                    int index = PSOutput.Count;
-                    if (index == 0)
-                    {
+                    runspace.Open();
+
+                    ps.Runspace = runspace;
+                    ps.AddScript(strCmd);
+                    Collection<PSObject> PSOutput = ps.Invoke();
+                    if (ps.Streams.Error.Count > 0)
+                    {                    
                         bResult = false;
                     }
                     else
                     {
-                        bResult = true;
+                        int index = PSOutput.Count;
+                        if (index == 0)
+                        {
+                            bResult = false;
+                        }
+                        else
+                        {
+                            bResult = true;
+                        }
                     }
+                    runspace.Close();
                 }
-                runspace.Close();
             }
             catch (Exception ex) { }
             return bResult;
@@ -382,7 +385,7 @@ namespace BridaLio
         private static void GetAllUsersEXO(string strUserName, string myPassword)
         {
 
-            System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Ssl3 | System.Net.SecurityProtocolType.Tls |System.Net.SecurityProtocolType.Tls11 | System.Net.SecurityProtocolType.Tls12;
+            System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls |System.Net.SecurityProtocolType.Tls11 | System.Net.SecurityProtocolType.Tls12;
             System.Net.ServicePointManager.ServerCertificateValidationCallback = ValidateServerCertificate;
 
 
@@ -448,7 +451,7 @@ namespace BridaLio
                     catch (Exception ex)
                     {
                         rs.Close();
-                        return;
+                        throw new System.Exception(ex.Message);
                     }
                     shell.Commands.Clear();
                     shell.AddCommand("Get-Mailbox");
@@ -530,78 +533,82 @@ namespace BridaLio
             connectionInfo.MaximumConnectionRedirectionCount = 4;
 
             // create Powershell runspace
-            Runspace runspace = RunspaceFactory.CreateRunspace(connectionInfo);
-            runspace.Open();
-            Command cmd = new Command("Get-Mailbox");
-            cmd.Parameters.Add("-ResultSize", "unlimited");
-            Pipeline pipeline = runspace.CreatePipeline();
-            pipeline.Commands.Add(cmd);
-            ICollection<PSObject> results = new Collection<PSObject>();
-            try
+            using (Runspace runspace = RunspaceFactory.CreateRunspace(connectionInfo))
             {
-                results = pipeline.Invoke();
-            }
-            catch (Exception ex)
-            {
-                throw new System.Exception(ex.Message);
-            }
-            if (pipeline.Error != null && pipeline.Error.Count > 0)
-            {
-                StringBuilder stringBuilder = new StringBuilder();
-                stringBuilder.AppendFormat("Error calling script.");
-                foreach (object obj in pipeline.Error.ReadToEnd())
+                runspace.Open();
+                Command cmd = new Command("Get-Mailbox");
+                cmd.Parameters.Add("-ResultSize", "unlimited");
+                using (Pipeline pipeline = runspace.CreatePipeline())
                 {
-                    stringBuilder.AppendFormat("{0}\n", obj.ToString());
-                }
-                throw new System.Exception(stringBuilder.ToString());
-            }
-            else
-            {
-
-
-
-                string exeLocation = Path.GetDirectoryName(Application.ExecutablePath);
-                exeLocation = exeLocation + "\\SysazoCreateMB.txt";
-                FileStream MyFileStream = new FileStream(exeLocation, FileMode.Truncate, FileAccess.Write);
-                StreamWriter sw = new StreamWriter(MyFileStream);
-
-                try
-                {
-
-                    foreach (PSObject outputItem in results)
+                    pipeline.Commands.Add(cmd);
+                    ICollection<PSObject> results = new Collection<PSObject>();
+                    try
                     {
-                        sw.WriteLine("<<NEW_MAILBOX>>");
-                        outputItem.ToString();
-
-                        foreach (PSPropertyInfo prop in outputItem.Properties)
+                        results = pipeline.Invoke();
+                    }
+                    catch (Exception ex)
+                    {
+                        throw new System.Exception(ex.Message);
+                    }
+                    if (pipeline.Error != null && pipeline.Error.Count > 0)
+                    {
+                        StringBuilder stringBuilder = new StringBuilder();
+                        stringBuilder.AppendFormat("Error calling script.");
+                        foreach (object obj in pipeline.Error.ReadToEnd())
                         {
-                            string strResult = "";
-                            string strName = prop.Name;
-                            object objValue = prop.Value;
-                            if ((objValue != null) && (strName != ""))
+                            stringBuilder.AppendFormat("{0}\n", obj.ToString());
+                        }
+                        throw new System.Exception(stringBuilder.ToString());
+                    }
+                    else
+                    {
+
+
+
+                        string exeLocation = Path.GetDirectoryName(Application.ExecutablePath);
+                        exeLocation = exeLocation + "\\SysazoCreateMB.txt";
+                        FileStream MyFileStream = new FileStream(exeLocation, FileMode.Truncate, FileAccess.Write);
+                        StreamWriter sw = new StreamWriter(MyFileStream);
+
+                        try
+                        {
+
+                            foreach (PSObject outputItem in results)
                             {
-                                strResult = objValue.ToString();
-                                if (strResult != "")
+                                sw.WriteLine("<<NEW_MAILBOX>>");
+                                outputItem.ToString();
+
+                                foreach (PSPropertyInfo prop in outputItem.Properties)
                                 {
-                                    strResult = "<<" + strName + ">>" + strResult;
-                                    sw.WriteLine(strResult);
+                                    string strResult = "";
+                                    string strName = prop.Name;
+                                    object objValue = prop.Value;
+                                    if ((objValue != null) && (strName != ""))
+                                    {
+                                        strResult = objValue.ToString();
+                                        if (strResult != "")
+                                        {
+                                            strResult = "<<" + strName + ">>" + strResult;
+                                            sw.WriteLine(strResult);
+                                        }
+                                    }
                                 }
                             }
                         }
+                        catch (Exception ex)
+                        {
+                            sw.Close();
+                            throw new System.Exception(ex.Message);
+                        }
+                        sw.Close();
+                        pipeline.Stop();
+                        pipeline.Dispose();
                     }
+
+
+
                 }
-                catch (Exception ex)
-                {
-                    sw.Close();
-                    throw new System.Exception(ex.Message);
-                }
-                sw.Close();
-                pipeline.Stop();
-                pipeline.Dispose();
             }
-
-
-
         }
     }
 }

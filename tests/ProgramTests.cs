@@ -80,10 +80,11 @@ public class ProgramTests
             Run(CommandFile("GET_ALL_MAILBOXES", "admin@example.org", "wrong", "exchange.example.org")));
     }
 
-    [Fact]
-    public void GroupsOfAnUnknownOnlineUserLeaveTheCommandFileAsItWas()
+    [Theory]
+    [InlineData("GET_ALL_GROUOPS")]
+    [InlineData("GET_ALL_MAILBOXES")]
+    public void RefusedOnlineSignInIsWrittenAsTheWholeFile(string action)
     {
-        string commandFile = CommandFile("GET_ALL_GROUOPS", "nobody@example.org", "", "");
-        Assert.Equal(commandFile, Run(commandFile));
+        Assert.Equal("User 'nobody@example.org' is not an account of the organisation.", Run(CommandFile(action, "nobody@example.org", "secret", "")));
     }
 }

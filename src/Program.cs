@@ -52,8 +52,7 @@ namespace BridaLio
             string exeLocation = Path.GetDirectoryName(Application.ExecutablePath);
             exeLocation = exeLocation + "\\SysazoCreateMB.txt";
             string strAction = "";
-            string strErrorDetailed = "";
-            string strError = "";
+            string strPassword = "";
             string strUserName = "";
             string strServerName = "";
             string strLine = "";
@@ -77,11 +76,10 @@ namespace BridaLio
                             strUserName = strLine;
                             break;
                         case 5:
-                            strError = strError + strLine;
+                            strPassword = strPassword + strLine;
                             break;
                         case 7:
                             strServerName = strLine;
-                            strErrorDetailed = strErrorDetailed + strLine;
                             break;
                         case 8:
                             break;
@@ -99,7 +97,7 @@ namespace BridaLio
             }
 
             if (strAction == "GET_ALL_GROUOPS")
-                GetAllGroupsEXO(strUserName, strError);
+                GetAllGroupsEXO(strUserName, strPassword);
 
             if (strAction == "GET_ALL_MAILBOXES")
             {
@@ -107,17 +105,17 @@ namespace BridaLio
 
                 if (strServerName != "")
                 {
-                    GetAllUsers(strUserName, strError, strServerName);
+                    GetAllUsers(strUserName, strPassword, strServerName);
                 }
                 else
                 {
                     try
                     {
-                        GetAllUsers(strUserName, strError, strServerName);
+                        GetAllUsers(strUserName, strPassword, strServerName);
                     }
                     catch (Exception ex)
                     {
-                        GetAllUsersEXO(strUserName, strError);
+                        GetAllUsersEXO(strUserName, strPassword);
                     }
                 }
 

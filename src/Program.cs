@@ -253,7 +253,7 @@ namespace BridaLio
                     try
                     {
                         
-                       if (GetIfAzureComponentIsinatalled("Get-InstalledModule -Name ExchangeOnlineManagement") == false)
+                       if (GetIfAzureComponentIsInstalled("Get-InstalledModule -Name ExchangeOnlineManagement") == false)
                         { 
                             shell.Runspace = rs;
                             shell.AddCommand("Install-Module");
@@ -341,7 +341,7 @@ namespace BridaLio
             }
         }
 
-        public static Boolean GetIfAzureComponentIsinatalled(String strCmd)
+        public static Boolean GetIfAzureComponentIsInstalled(String strCmd)
         {
             Boolean bResult = false;
             try
@@ -360,8 +360,7 @@ namespace BridaLio
                     }
                     else
                     {
-                        int index = PSOutput.Count;
-                        if (index == 0)
+                        if (PSOutput.Count == 0)
                         {
                             bResult = false;
                         }
@@ -415,7 +414,7 @@ namespace BridaLio
                     try
                     {
                         
-                        if (GetIfAzureComponentIsinatalled("Get-InstalledModule -Name ExchangeOnlineManagement") == false)
+                        if (GetIfAzureComponentIsInstalled("Get-InstalledModule -Name ExchangeOnlineManagement") == false)
                         {
                             shell.Runspace = rs;
                             shell.AddCommand("Install-Module");

@@ -264,7 +264,7 @@ namespace BridaLio
                     catch (Exception ex) { }
                     shell.Commands.Clear();
 
-                    //Code for importing Exchange Online sheel module
+                    //Code for importing Exchange Online shell module
                     try
                     {
 
@@ -426,7 +426,7 @@ namespace BridaLio
                     shell.Commands.Clear();
 
 
-                    //Code for importing Exchange Online sheel module
+                    //Code for importing Exchange Online shell module
                     try
                     {
                       
